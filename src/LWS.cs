@@ -44,7 +44,7 @@ namespace Syrario.LocalWebServer
 
             //Create web server instance for HTTPS requests
             String httpsUrl = "https://" + ConfigurationManager.AppSettings["FQDN"] + ":" + ConfigurationManager.AppSettings["HttpsPortNumber"] + "/";
-            this.ws = new WebServer(this.SendResponse, httpsUrl);
+            this.ws = new WebServer(SendResponse, httpsUrl);
             InitializeComponent();
         }
 
