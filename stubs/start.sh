@@ -13,10 +13,11 @@ fi
 gcc -shared -fPIC -o libwinspool.drv.so winspool.c -lcups
 gcc -shared -fPIC -o libptyserial.so ptyserial.c -ldl
 mcs -r:System.Configuration.Install.dll InstallUtil.cs
-background() { pgrep -f "$*" >/dev/null || setsid "$@" >/dev/null 2>&1 </dev/null & }
+background() { pgrep -f "$*" >/dev/null || (setsid "$@" &) >/dev/null 2>&1 </dev/null; }
 pgrep -x cupsd >/dev/null || cupsd
 until lpstat -r >/dev/null 2>&1; do sleep 0.2; done
 lpadmin -p lws-printer -E -v socket://127.0.0.1:9100 && lpadmin -d lws-printer
+touch /tmp/lws-printer.out
 background socat -u TCP-LISTEN:9100,reuseaddr,fork OPEN:/tmp/lws-printer.out,creat,append
 background bash scale.sh /dev/ttyUSB0 12.34 lb
 background bash scale.sh /tmp/ttyQUIET
