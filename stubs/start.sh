@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts this machine's stand-ins for what only Windows or a device has (README, "Stand-ins"):
+# Starts this machine's stand-ins for what only Windows or a device has (README, "On this machine"):
 # installs the Debian packages they need, builds stubs/libwinspool.drv.so, stubs/libptyserial.so
 # and stubs/InstallUtil.exe, and starts a CUPS raw queue lws-printer (the default) whose device
 # socat appends to /tmp/lws-printer.out, a scale on /dev/ttyUSB0 answering 12.34 lb and a silent
