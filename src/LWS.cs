@@ -119,8 +119,6 @@ namespace Syrario.LocalWebServer
 
             int requestTimeout = Int32.Parse(ConfigurationManager.AppSettings["RequestTimeout"]);
 
-            Dictionary<string, string> requestData = ParseRequestData(request);
-
             JavaScriptSerializer jss = new JavaScriptSerializer();
 
             List<object> installedPrinters = new List<object>();
@@ -131,6 +129,8 @@ namespace Syrario.LocalWebServer
 
             try
             {
+                Dictionary<string, string> requestData = ParseRequestData(request);
+
                 string url = request.Url.AbsolutePath.ToLower();
 
                 Regex re_tra = new Regex(@"\.\.+/");
@@ -246,7 +246,7 @@ namespace Syrario.LocalWebServer
                             string scaleOutput = "";
 
                             //requested in debug (ethernet) mode?
-                            bool debugMode = requestData.ContainsKey("debug") ? Convert.ToBoolean(requestData["debug"].ToString()) : false;
+                            bool debugMode = requestData != null && requestData.ContainsKey("debug") ? Convert.ToBoolean(requestData["debug"].ToString()) : false;
 
                             //Set defaults to be used if request doesn't override these settings
                             // COM1, 9600 baud, 8 data bits, no parity, no handshake, one stop bit
@@ -257,7 +257,7 @@ namespace Syrario.LocalWebServer
                             Handshake requestHandshake = GetHandshake(GetRequestValue(requestData, "handshake") ?? "None");
                             StopBits requestStopBits = GetStopBits(GetRequestValue(requestData, "stopBits") ?? "One");
                             //UnCommon arguments
-                            string requestCmd = requestData.ContainsKey("cmd") ? requestData["cmd"].ToString() : "W\\r\\n";
+                            string requestCmd = requestData != null && requestData.ContainsKey("cmd") ? requestData["cmd"].ToString() : "W\\r\\n";
 
                             if (requestCmd.Contains("\\"))
                             {
@@ -362,7 +362,7 @@ namespace Syrario.LocalWebServer
                                                 //Add content
                                                 scaleOutput += sp.ReadExisting();
                                             }
-                                            serialDataReceived = false;
+                                            serialDataReceived = String.IsNullOrEmpty(scaleOutput);
                                         }
                                     }
 
@@ -472,7 +472,8 @@ namespace Syrario.LocalWebServer
                                 url += "index.html";
                             }
 
-                            response = new LwsResponse(GetFileBytes(MapPath(url)), null);
+                            //Only the /_* folders hold static files
+                            response = new LwsResponse(url_parts[0].StartsWith("_") ? GetFileBytes(MapPath(url)) : new byte[0], null);
 
                             if (url_parts[0] == "_css")
                             {
@@ -491,6 +492,7 @@ namespace Syrario.LocalWebServer
                 //Log the error
                 el.WriteEntry("HTTP request processing error: " + e.Message, D.EventLogEntryType.Error);
             }
+            el.Dispose();
             return response;
         }
 
@@ -564,7 +566,13 @@ namespace Syrario.LocalWebServer
                 filePath = filePath.Remove(0, 1);
             }
 
-            return Path.Combine(dir, filePath);
+            //Keep the path inside the program directory (a rooted part such as a drive letter would leave it)
+            string path = Path.GetFullPath(Path.Combine(dir, filePath));
+            if (!(path + Path.DirectorySeparatorChar).StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new Exception("Invalid URL: Path outside of the program directory");
+            }
+            return path;
         }
 
         public static string GetFileContents(string filePath)

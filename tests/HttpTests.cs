@@ -29,6 +29,9 @@ namespace Syrario.LocalWebServer.Tests
             Assert.Equal("text/css", client.ResponseHeaders["Content-Type"]);
             Assert.Equal("png", Server.Get("/_img/logo.png", client));
             Assert.Equal("image/png", client.ResponseHeaders["Content-Type"]);
+            //Only the /_* folders are served, not the certificates' keys or the config beside them
+            Server.Put("certs/server/device.key", "KEY");
+            Assert.Equal("", Server.Get("/certs/server/device.key"));
         }
 
         [Fact]

@@ -3,7 +3,8 @@ using Xunit;
 
 namespace Syrario.LocalWebServer.Tests
 {
-    //Runs on the scale stand-ins of stubs/start.sh: /dev/ttyUSB0 answering 12.34 lb, /tmp/ttyQUIET answering nothing
+    //Runs on the scale stand-ins of stubs/start.sh: /dev/ttyUSB0 answering 12.34 lb, /tmp/ttySLOW answering
+    //5.25 kg after 1.5 s (more than a third of SerialPortCommandTimeout), /tmp/ttyQUIET answering nothing
     public class ScaleTests
     {
         [Fact]
@@ -17,6 +18,7 @@ namespace Syrario.LocalWebServer.Tests
         {
             Assert.Equal("{\"Weight\":12.34,\"Uom\":\"lb\"}", Server.Get("/scale?port=/dev/ttyUSB0"));
             Assert.Equal("{\"Weight\":-0.0001,\"Uom\":\"12.34 lb\"}", Server.Get("/scale?port=/dev/ttyUSB0&debug=true"));
+            Assert.Equal("{\"Weight\":5.25,\"Uom\":\"kg\"}", Server.Get("/scale?port=/tmp/ttySLOW"));
         }
 
         [Fact]
