@@ -242,7 +242,7 @@ namespace Syrario.LocalWebServer
                             response = new LwsResponse(Encoding.UTF8.GetBytes(data), null);
                             break;
                         case "scale":
-                            var _scaleData = new object();
+                            var dataReceivedSignal = new object();
                             string scaleOutput = "";
 
                             //requested in debug (ethernet) mode?
@@ -279,24 +279,24 @@ namespace Syrario.LocalWebServer
                                 sp.StopBits = requestStopBits;
                                 sp.NewLine = "\r";
 
-                                //Local variable to monitor DataReceived event
-                                bool serialDataReceived = true;
+                                //Loop flag, false once the data has been read or reading failed
+                                bool keepReading = true;
 
                                 //Event handler for when data is received            
                                 Action<object, SerialDataReceivedEventArgs> datareceived = (sender, e) =>
                                 {
-                                    lock (_scaleData)
+                                    lock (dataReceivedSignal)
                                     {
-                                        Monitor.Pulse(_scaleData);
+                                        Monitor.Pulse(dataReceivedSignal);
                                     }
                                 };
 
-                                //Timeout handler 
-                                Func<int, bool> timeout_passed = (int timeout) =>
+                                //Wait for the DataReceived event, false when the timeout passes
+                                Func<int, bool> waitForDataReceived = (int timeout) =>
                                 {
-                                    lock (_scaleData)
+                                    lock (dataReceivedSignal)
                                     {
-                                        return (Monitor.Wait(_scaleData, timeout));
+                                        return (Monitor.Wait(dataReceivedSignal, timeout));
                                     }
                                 };
 
@@ -320,9 +320,9 @@ namespace Syrario.LocalWebServer
 
                                     sp.Write(requestCmd);
                                     //Loop incoming port data (until our threshold is met)
-                                    while (endTime >= DateTime.Now && serialDataReceived != false)
+                                    while (endTime >= DateTime.Now && keepReading != false)
                                     {
-                                        if (timeout_passed(Convert.ToInt32(Math.Floor(serialTimeoutValue /  new decimal(3)))))
+                                        if (waitForDataReceived(Convert.ToInt32(Math.Floor(serialTimeoutValue /  new decimal(3)))))
                                         {
                                             //Received event. Process incoming data
                                             try
@@ -335,12 +335,12 @@ namespace Syrario.LocalWebServer
                                                 else
                                                 {
                                                     //When there's no more data to read, set flag to false so loop will exit
-                                                    serialDataReceived = String.IsNullOrEmpty(scaleOutput);
+                                                    keepReading = String.IsNullOrEmpty(scaleOutput);
                                                 }
                                             }
                                             catch (System.TimeoutException tex)
                                             {                                        
-                                                serialDataReceived = false;
+                                                keepReading = false;
                                                 //No content was received - send error response
                                                 if (String.IsNullOrEmpty(scaleOutput))
                                                     response = new LwsResponse(Encoding.UTF8.GetBytes(ResponseStatusString("error", tex.Message)), null);
@@ -348,7 +348,7 @@ namespace Syrario.LocalWebServer
                                             }
                                             catch (IOException ioex)
                                             {                                    
-                                                serialDataReceived = false;                                        
+                                                keepReading = false;                                        
                                                 if (String.IsNullOrEmpty(scaleOutput))
                                                     response = new LwsResponse(Encoding.UTF8.GetBytes(ResponseStatusString("error", ioex.Message)), null);
                                                 break;
@@ -362,7 +362,7 @@ namespace Syrario.LocalWebServer
                                                 //Add content
                                                 scaleOutput += sp.ReadExisting();
                                             }
-                                            serialDataReceived = String.IsNullOrEmpty(scaleOutput);
+                                            keepReading = String.IsNullOrEmpty(scaleOutput);
                                         }
                                     }
 
